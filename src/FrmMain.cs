@@ -345,7 +345,7 @@ namespace DorbeRix
                     this.Text = this.Text + " [LOCAL OR STAGE SERVICE]";
                 }
 
-                var appVersionXml = flqserv.getAppVersion(dorberix.Default.appid, currentVersion.ToString());
+                var appVersionXml = flqserv.getAppVersion(dorberix.Default.appid, currentVersion + "");
                 if (appVersionXml == null)
                 {
                     log.Warn("Response from client was null when trying to get the appVersion.");
