@@ -182,6 +182,7 @@ namespace DorbeRix
                                 result = MessageBox.Show("A mandatory update was found. You need to update the application. Press ok to update or cancel to exit application", "Mandatory update", MessageBoxButtons.OKCancel, MessageBoxIcon.Asterisk);
                                 if (result == DialogResult.Cancel)
                                 {
+                                    Close();
                                     return;
                                 }
                             }
@@ -265,6 +266,7 @@ namespace DorbeRix
                             if (mandatory)
                             {
                                 result = MessageBox.Show("A mandatory update was found. The application cannot be updated automatically, you must download and install the latest version from My ZenneNix/Software Center", "Mandatory update", MessageBoxButtons.OKCancel, MessageBoxIcon.Asterisk);
+                                Close();
                                 return;
                             }
                             else

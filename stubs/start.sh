@@ -6,7 +6,7 @@
 set -e
 cd "$(dirname "$0")/.."
 address=http://localhost:8731/ClientStarterService
-build() { dotnet build "$@" -nologo -v q | grep -E "error|warn" || true; }
+build() { out=$(dotnet build "$@" -nologo -v q) || { echo "$out"; exit 1; }; }
 build src -o run
 build stubs/UpdateService -o run/service
 build stubs/App -o run/app2 -p:Version=2.0.0
@@ -22,6 +22,6 @@ mono run/service/UpdateService.exe run/releases "$address" &
 service=$!
 trap 'kill $service' EXIT
 sleep 2
-mono run/ClientStarter.exe "$@" </dev/null
+mono run/ClientStarter.exe "$@"
 # After an update the starter restarts itself; the service stays up until that one ends too.
 while pgrep -f "run/ClientStarter.exe" >/dev/null; do sleep 1; done

@@ -18,11 +18,6 @@ namespace DorbeRix.Stubs
                 Environment.CurrentDirectory, string.Join(" ", args.Select(a => "[" + a + "]")));
             Console.WriteLine(line);
             File.AppendAllText(Path.Combine(Path.GetDirectoryName(exe), "app.log"), line + Environment.NewLine);
-            if (!Console.IsInputRedirected)
-            {
-                Console.WriteLine("Press Enter to close");
-                Console.ReadLine();
-            }
         }
     }
 }
