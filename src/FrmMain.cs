@@ -229,9 +229,10 @@ namespace DorbeRix
                             {
                                 log.InfoFormat("Application was updated, lets restart client starter to activate new changes.");
                                 // The new starter gets this process id so it waits for this
-                                // instance to exit before it launches the application. This
-                                // instance then exits without starting anything.
-                                new ApplicationRunner("ClientStarter", exeLocation, string.Format("/updaterestart={0}", Process.GetCurrentProcess().Id)).Run(false, ProcessWindowStyle.Hidden);
+                                // instance to exit before it launches the application, and the
+                                // user's arguments to hand on to it. This instance then exits
+                                // without starting anything.
+                                new ApplicationRunner("ClientStarter", exeLocation, string.Format("/updaterestart={0} {1}", Process.GetCurrentProcess().Id, string.Join(" ", args.Select(s => string.Format("\"{0}\"", s))))).Run(false, ProcessWindowStyle.Hidden);
                                 Close();
                                 log.InfoFormat("Exiting quickly.");
                                 return;
@@ -463,7 +464,7 @@ namespace DorbeRix
                 workerThread.Start();
 
                 log.Debug("Starting worker thread...");
-                while (!workerThread.IsAlive);
+                while (!workerThread.IsAlive && !workerThread.Join(0));
 
                 // Don't stop the dot animation until DONE!
 

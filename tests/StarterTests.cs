@@ -216,6 +216,23 @@ namespace DorbeRix.Tests
             });
         }
 
+        // A mandatory offer without release notes is a MessageBox; the user cancels it.
+        [Theory]
+        [InlineData("false")]
+        [InlineData("true")]
+        public void MandatoryUpdate_CancelledClosesWithoutStartingApplication(string requiresDownload)
+        {
+            Serve(Release("2.0.0").Replace("<Mandatory>false", "<Mandatory>true").Replace("<RequiresDownload>false", "<RequiresDownload>" + requiresDownload));
+            OnNewThread(form =>
+            {
+                var answer = new System.Windows.Forms.Timer { Interval = 500, Enabled = true };
+                answer.Tick += (s, e) => Application.OpenForms.Cast<Form>().Where(f => f != form).ToList().ForEach(f => f.DialogResult = DialogResult.Cancel);
+                Application.Run(form);
+            });
+            Thread.Sleep(1000);
+            Assert.False(File.Exists(Path.Combine(install, "app.log")));
+        }
+
         [Fact]
         public void RunningApplication_IsFoundInProcessNameList()
         {
