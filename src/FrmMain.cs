@@ -445,7 +445,7 @@ namespace DorbeRix
             {
                 if (!string.IsNullOrEmpty(dorberix.Default.PreUpdateTool))
                 {
-                    var b = new ApplicationRunner("PreUpdateTool", dorberix.Default.PreUpdateTool, dorberix.Default.PreUpdateToolArguments).Run(true, ProcessWindowStyle.Hidden);
+                    new ApplicationRunner("PreUpdateTool", dorberix.Default.PreUpdateTool, dorberix.Default.PreUpdateToolArguments).Run(true, ProcessWindowStyle.Hidden);
                     pbProgress.PerformStep();
                     Application.DoEvents();
                 }
@@ -509,7 +509,7 @@ namespace DorbeRix
 
                     if (!string.IsNullOrEmpty(dorberix.Default.PostUpdateTool))
                     {
-                        var a = new ApplicationRunner("PostUpdateTool", dorberix.Default.PostUpdateTool, dorberix.Default.PostUpdateToolArguments).Run(true, ProcessWindowStyle.Hidden);
+                        new ApplicationRunner("PostUpdateTool", dorberix.Default.PostUpdateTool, dorberix.Default.PostUpdateToolArguments).Run(true, ProcessWindowStyle.Hidden);
                     }
 
                     pbProgress.PerformStep();
