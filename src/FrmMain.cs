@@ -535,8 +535,7 @@ namespace DorbeRix
         {
             if (!string.IsNullOrEmpty(dorberix.Default.BaseRegistry))
             {
-                var lmbase = Registry.LocalMachine;
-                var reg = lmbase.OpenSubKey(dorberix.Default.BaseRegistry);
+                var reg = Registry.LocalMachine.OpenSubKey(dorberix.Default.BaseRegistry);
                 if (reg != null)
                     return (string)reg.GetValue("Path");
             }
