@@ -13,7 +13,7 @@ using System.Text.RegularExpressions;
 
 namespace DorbeRix
 {
-    public class FrmMain : System.Windows.Forms.Form
+    public class FrmMain : Form
     {
         static readonly ILog log = LogManager.GetLogger(typeof(FrmMain));
 
@@ -86,7 +86,7 @@ namespace DorbeRix
             }
         }
 
-        private void FrmMain_Shown(object sender, System.EventArgs e)
+        private void FrmMain_Shown(object sender, EventArgs e)
         {
             // This replaces the designer maximum of 50. With a step of 5, twenty steps fill the
             // bar.
@@ -488,7 +488,7 @@ namespace DorbeRix
                     }
 
                     Application.DoEvents();
-                    System.Threading.Thread.Sleep(200);
+                    Thread.Sleep(200);
                     if (pbProgress.Value >= pbProgress.Maximum)
                     {
                         pbProgress.Value = 10;
