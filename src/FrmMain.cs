@@ -452,11 +452,11 @@ namespace DorbeRix
 
                 log.Debug("Downloading package");
 
-                DownloadWorker instance = new DownloadWorker(log, currentversion, appPath, isZip, mandatory);
+                DownloadWorker downloadWorker = new DownloadWorker(log, currentversion, appPath, isZip, mandatory);
 
                 // The download runs on its own STA thread while the UI thread polls
-                // instance.Working.
-                var workerThread = new Thread(instance.StartDownload);
+                // downloadWorker.Working.
+                var workerThread = new Thread(downloadWorker.StartDownload);
                 workerThread.SetApartmentState(ApartmentState.STA);
                 workerThread.Name = "AppDownLoadThread";
 
@@ -472,7 +472,7 @@ namespace DorbeRix
                 lblStatus.Text = "Updating application";
                 // The loop polls every 200 ms and calls DoEvents so the form keeps repainting. The
                 // progress bar wraps back to 10 when it is full, and the dots reset after 20.
-                while (instance.Working)
+                while (downloadWorker.Working)
                 {
                     pbProgress.PerformStep();
 
@@ -495,7 +495,7 @@ namespace DorbeRix
                     }
                 }
 
-                if (!instance.DownloadSuccess)
+                if (!downloadWorker.DownloadSuccess)
                 {
                     log.Error("Update application failed. Download success == false");
 
@@ -519,7 +519,7 @@ namespace DorbeRix
                 }
                 // True makes the caller restart the starter. False lets startup continue with the
                 // installed version.
-                return instance.DownloadSuccess;
+                return downloadWorker.DownloadSuccess;
             }
 
             catch (Exception e)
