@@ -290,7 +290,7 @@ namespace DorbeRix
             // When RunOnce returns true, the main executable is not started in this run.
             var runner = new ApplicationRunner("FirstUsageTool", dorberix.Default.FirstUsageTool, dorberix.Default.FirstUsageToolArguments);
 
-            // If no first usage tool
+            // Unless the first usage tool ran now
             if (!runner.RunOnce(dorberix.Default.FirstUsageToolRegistryKey, false, ProcessWindowStyle.Normal))
             {
                 // ignore command line args if dorberix.Default.IgnoreArgumentsComment is set.
