@@ -65,7 +65,9 @@ namespace DorbeRix.Tests
         }
 
         // FrmMain names its thread, so each form gets a new one; a dialog that nobody answers
-        // fails the test.
+        // fails the test. Under mono, a service call from a thread with the WinForms
+        // synchronization context now and then never returns once the process has called the
+        // service before (the starter calls it once a run), so the tests' forms go without one.
         static void OnNewThread(Action<FrmMain> test, params string[] args)
         {
             Exception error = null;
@@ -73,6 +75,7 @@ namespace DorbeRix.Tests
             {
                 try
                 {
+                    WindowsFormsSynchronizationContext.AutoInstall = false;
                     test(new FrmMain(args));
                 }
                 catch (Exception e)
